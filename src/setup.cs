@@ -98,7 +98,9 @@ internal static class Setup {
       // The password reaches the app through the environment, not the command line.
       start.EnvironmentVariables["SIPL_CABINET_PASSWORD"] = password;
       using (Process process = Process.Start(start)) {
-        // Standard error is read before waiting, so the child cannot stall on a full pipe.
+        // Standard output is drained in the background and standard error read before waiting, so
+        // the child cannot stall on a full pipe.
+        process.StandardOutput.ReadToEndAsync();
         string message = process.StandardError.ReadToEnd();
         process.WaitForExit();
         if (process.ExitCode != 0) throw new InvalidOperationException(message.Trim());

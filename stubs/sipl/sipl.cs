@@ -1,7 +1,7 @@
 // Stand-in for the sipl app runtime, which can't be had here; it does what setup.exe's calls need.
-// "run FILE ARGS..." logs its arguments to sipl.log beside sipl.exe; "--init --user=NAME" writes a
-// plain account file (not an SQLite database); "--port=N" serves a short page on 127.0.0.1:N until
-// the process is stopped.
+// "run FILE ARGS..." logs its arguments to sipl.log beside sipl.exe and prints FILE's text as the
+// script's output; "--init --user=NAME" writes a plain account file (not an SQLite database);
+// "--port=N" serves a short page on 127.0.0.1:N until the process is stopped.
 using System;
 using System.IO;
 using System.Linq;
@@ -18,6 +18,7 @@ internal static class Sipl {
       return 1;
     }
     File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sipl.log"), string.Join(" ", arguments) + "\n");
+    Console.Write(File.ReadAllText(file));
     if (arguments.Contains("--init")) {
       string password = Environment.GetEnvironmentVariable("SIPL_CABINET_PASSWORD");
       if (string.IsNullOrEmpty(password)) {
